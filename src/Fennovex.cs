@@ -190,8 +190,13 @@ namespace Resto.Front.Api.MivaNia
         {
             var directory = PluginContext.Integration.GetDataStorageDirectoryPath();
             var msgbytes = Encoding.UTF8.GetBytes(message);
-            var pemReader = new PemReader(new StreamReader(Path.Combine(directory, "private.key")));
-            ECPrivateKeyParameters key = ((AsymmetricCipherKeyPair)pemReader.ReadObject()).Private as ECPrivateKeyParameters;
+            ECPrivateKeyParameters key;
+            // The file is closed at once, so regenerating the keys can overwrite it.
+            using (var keyReader = new StreamReader(Path.Combine(directory, "private.key")))
+            {
+                var pemReader = new PemReader(keyReader);
+                key = ((AsymmetricCipherKeyPair)pemReader.ReadObject()).Private as ECPrivateKeyParameters;
+            }
             ISigner signer = SignerUtilities.GetSigner("SHA-256withECDSA");
             signer.Init(true, key);
             signer.BlockUpdate(msgbytes, 0, msgbytes.Length);
