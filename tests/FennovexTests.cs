@@ -1,5 +1,5 @@
-using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
 using System;
 using System.IO;

@@ -155,7 +155,7 @@ namespace FennovexService
             }
         }
 
-        T Parse<T>(string body) => JsonConvert.DeserializeObject<T>(body);
+        static T Parse<T>(string body) => JsonConvert.DeserializeObject<T>(body);
 
         BaseResponse Route(BaseRequest request, string body, string signature)
         {
