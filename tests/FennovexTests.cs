@@ -1,11 +1,9 @@
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.OpenSsl;
-using Org.BouncyCastle.Security;
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using Xunit;
 
 namespace Resto.Front.Api.MivaNia.Tests
@@ -36,11 +34,8 @@ namespace Resto.Front.Api.MivaNia.Tests
 
                 Assert.True(File.Exists(Path.Combine(host.Folder, "private.key")));
                 var publicKey = (AsymmetricKeyParameter)new PemReader(new StringReader(File.ReadAllText(Path.Combine(host.Folder, "public.key")))).ReadObject();
-                var verifier = SignerUtilities.GetSigner("SHA-256withECDSA");
-                verifier.Init(false, publicKey);
-                var message = Encoding.UTF8.GetBytes("{\"Request\":\"pos/service/settings\"}");
-                verifier.BlockUpdate(message, 0, message.Length);
-                Assert.True(verifier.VerifySignature(Convert.FromBase64String(Fennovex.SignData("{\"Request\":\"pos/service/settings\"}"))));
+                const string message = "{\"Request\":\"pos/service/settings\"}";
+                Assert.True(FennovexService.Service.Verify(publicKey, message, Fennovex.SignData(message)));
             }
             finally
             {

@@ -112,7 +112,8 @@ namespace FennovexService
             if (!ok) throw new InvalidOperationException(error);
         }
 
-        static bool Verify(AsymmetricKeyParameter publicKey, string body, string signature)
+        /// <summary>Checks a base64 ECDSA/SHA-256 signature of the body's UTF-8 bytes.</summary>
+        public static bool Verify(AsymmetricKeyParameter publicKey, string body, string signature)
         {
             var signer = SignerUtilities.GetSigner("SHA-256withECDSA");
             signer.Init(false, publicKey);
