@@ -33,6 +33,9 @@ namespace Resto.Front.Api.MivaNia
             WebRequest w = base.GetWebRequest(uri);
             // Timeout is whole milliseconds: 1 minute gives 60000 and 5 minutes gives 300000.
             w.Timeout = (int)timeout.TotalMilliseconds;
+            // Timeout binds only synchronous calls, so an asynchronous upload is aborted once it
+            // runs out.
+            new CancellationTokenSource(timeout).Token.Register(w.Abort);
             return w;
         }
 

@@ -336,18 +336,18 @@ namespace Resto.Front.Api.MivaNia
             decimal? min = null;
             decimal? max = null;
 
-            if (Fennovex.TerminalSettings.Limits.Minimum != null)
+            if (Fennovex.TerminalSettings?.Limits.Minimum != null)
             {
                 // Limits come in minor units: 50000 becomes 500.00.
                 min = Fennovex.TerminalSettings.Limits.Minimum / 100m;
             }
-            if (Fennovex.TerminalSettings.Limits.Maximum != null)
+            if (Fennovex.TerminalSettings?.Limits.Maximum != null)
             {
                 max = Fennovex.TerminalSettings.Limits.Maximum / 100m;
             }
 
-            // The payment sum starts at the minimum, or at 0 when no minimum is set, and is
-            // bounded by min and max.
+            // The payment sum starts at the minimum, or at 0 when no minimum is set or no settings
+            // are loaded, and is bounded by min and max.
             operationService.ChangePaymentItemSum(min ?? 0m, min, max, paymentItem, order, operationService.AuthenticateByPin("PIN_PLACEHOLDER"));
         }
 

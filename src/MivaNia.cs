@@ -42,8 +42,8 @@ namespace Resto.Front.Api.MivaNia
             // system registration; the stack releases them in reverse order of registration.
             while (subscriptions.Count > 0)
                 subscriptions.Pop().Dispose();
-            // Runs after the subscriptions are released; it reads Application.Current without a
-            // null check, so it assumes a WPF application exists at this point.
+            // Runs after the subscriptions are released; it stops only a UI thread that this plug-in
+            // started.
             ShutdownUiDispatcher();
         }
         #endregion
@@ -140,8 +140,14 @@ namespace Resto.Front.Api.MivaNia
         /// <param name="session">Номер смены</param>
         public void Report(IReceiptPrinter rp, int session)
         {
-            // The service response is used without a null check; a null response throws here.
             SessionResponse response = Fennovex.Report(session);
+
+            // A failed request prints no report, so no empty report passes for the session's own.
+            if (response?.Errno != 0)
+            {
+                PluginContext.Operations.AddErrorMessage(response?.Error ?? "Не удалось получить отчет", "Fennovex");
+                return;
+            }
 
             XElement doc = new XElement("doc");
             doc.Add(new XElement("left", DateTime.Now.ToString("dd.MM.yyyy")));
@@ -183,9 +189,8 @@ namespace Resto.Front.Api.MivaNia
         /// <param name="pb"></param>
         public void PrintQr(IViewManager vm, IReceiptPrinter rp, IProgressBar pb)
         {
-            // An empty or missing QR prints nothing; TerminalSettings itself is assumed to be
-            // non-null.
-            if (!string.IsNullOrEmpty(Fennovex.TerminalSettings.QR))
+            // An empty or missing QR, or no loaded settings, prints nothing.
+            if (!string.IsNullOrEmpty(Fennovex.TerminalSettings?.QR))
             {
                 rp.Print(new ReceiptSlip() { Doc = new XElement("qrcode", $"{Fennovex.TerminalSettings.QR}") });
 
@@ -310,6 +315,11 @@ namespace Resto.Front.Api.MivaNia
             return keys;
         }
 
+        /// <summary>
+        /// The UI thread this plug-in started, or null inside a host that already runs WPF.
+        /// </summary>
+        private static Thread uiThread;
+
         private static void InitializeUiDispatcher()
         {
             // Inside a host that already runs WPF, its Application is reused and no thread is
@@ -322,7 +332,7 @@ namespace Resto.Front.Api.MivaNia
 
             using (ManualResetEvent uiThreadStartedSignal = new ManualResetEvent(false))
             {
-                var uiThread = new Thread(() =>
+                uiThread = new Thread(() =>
                 {
                     var app = new Application
                     {
@@ -351,8 +361,8 @@ namespace Resto.Front.Api.MivaNia
 
         private static void ShutdownUiDispatcher()
         {
-            // Shuts down whichever dispatcher Application.Current belongs to, including one the
-            // host application started.
+            // The host's own application is left running.
+            if (uiThread == null) return;
             Application.Current.Dispatcher.InvokeShutdown();
             // Waits for the UI thread to end; if this runs on that thread itself, Join never
             // returns.

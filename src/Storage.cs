@@ -18,9 +18,8 @@ namespace Resto.Front.Api.MivaNia
                 data = new List<FennovexData>();
             else
             {
-                // An empty or "null" JSON file deserializes to null, and every later call then
-                // throws.
-                data = JsonConvert.DeserializeObject<List<FennovexData>>(File.ReadAllText(path));
+                // An empty or "null" JSON file deserializes to null, which starts an empty list.
+                data = JsonConvert.DeserializeObject<List<FennovexData>>(File.ReadAllText(path)) ?? new List<FennovexData>();
             }
         }
 

@@ -119,6 +119,19 @@ namespace Resto.Front.Api.MivaNia.Tests
         }
 
         [Fact]
+        public void OrderStoreStartsEmptyFromAnEmptyDataFile()
+        {
+            var path = Path.Combine(host.Folder, "data.json");
+            File.WriteAllText(path, "");
+            var order = Guid.NewGuid();
+
+            Storage.AddData(new FennovexData { orderId = order });
+            Storage.Save();
+
+            Assert.Contains(order.ToString(), File.ReadAllText(path));
+        }
+
+        [Fact]
         public void UnreachableServiceGivesNullAnErrorMessageAndNoSettings()
         {
             host.Service.Stop();
