@@ -16,13 +16,13 @@ namespace Resto.Front.Api.MivaNia
     /// <summary>
     /// WebClient whose only change is a per-request timeout, set on every request it creates.
     /// </summary>
-    public class MyWebClient : WebClient
+    public class TimeoutWebClient : WebClient
     {
 
         private TimeSpan timeout;
         private CancellationToken? token;
 
-        public MyWebClient(TimeSpan timeout, CancellationToken? token)
+        public TimeoutWebClient(TimeSpan timeout, CancellationToken? token)
         {
             this.timeout = timeout;
             this.token = token;
@@ -268,7 +268,7 @@ namespace Resto.Front.Api.MivaNia
 
                 TimeSpan time_span = TimeSpan.FromMinutes(1);
                 if (long_request) time_span = TimeSpan.FromMinutes(5);
-                var client = new MyWebClient(time_span, token);
+                var client = new TimeoutWebClient(time_span, token);
 
                 // The activation request carries the secret, so it is not logged.
                 if (!(request is TerminalActivateRequest)) PluginContext.Log.Info(post_string);

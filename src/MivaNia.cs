@@ -242,16 +242,16 @@ namespace Resto.Front.Api.MivaNia
                 Properties.Settings.Default.terminal = result.NumericString;
                 Properties.Settings.Default.Save();
 
-                var InvoiceIdDialogResult = vm.ShowExtendedNumericInputPopup("Введите код активации терминала", "", new ExtendedInputSettings()
+                var activationCodeResult = vm.ShowExtendedNumericInputPopup("Введите код активации терминала", "", new ExtendedInputSettings()
                 {
                     EnableNumericString = true,
                     TabTitleNumericString = "Код активации"
                 }) as INumericStringInputResult;
 
-                if (InvoiceIdDialogResult == null) return;
+                if (activationCodeResult == null) return;
 
 
-                TerminalResponse response = Fennovex.Activate(Properties.Settings.Default.terminal, InvoiceIdDialogResult.NumericString, Properties.Settings.Default.serial);
+                TerminalResponse response = Fennovex.Activate(Properties.Settings.Default.terminal, activationCodeResult.NumericString, Properties.Settings.Default.serial);
 
                 if (response?.Errno == 0)
                 {
@@ -276,9 +276,9 @@ namespace Resto.Front.Api.MivaNia
         }
 
         /// <summary>
-        /// Writes any BouncyCastle key object as PEM text; it is also used for the public key.
+        /// Writes any BouncyCastle key object, private or public, as PEM text.
         /// </summary>
-        public static string GetPrivateKey(object key)
+        public static string ToPem(object key)
         {
             using (var stringWriter = new StringWriter())
             {
@@ -299,8 +299,8 @@ namespace Resto.Front.Api.MivaNia
             AsymmetricCipherKeyPair kp = CreateECDKey();
 
             var storagePath = PluginContext.Integration.GetDataStorageDirectoryPath();
-            File.WriteAllText(Path.Combine(storagePath, "private.key"), GetPrivateKey(kp.Private));
-            File.WriteAllText(Path.Combine(storagePath, "public.key"), GetPrivateKey(kp.Public));
+            File.WriteAllText(Path.Combine(storagePath, "private.key"), ToPem(kp.Private));
+            File.WriteAllText(Path.Combine(storagePath, "public.key"), ToPem(kp.Public));
         }
 
         static AsymmetricCipherKeyPair CreateECDKey()

@@ -55,7 +55,7 @@ namespace Resto.Front.Api.MivaNia
         /// <summary>
         /// Clears memory only; data.json is unchanged until Save runs.
         /// </summary>
-        internal static void RemoveAllata()
+        internal static void RemoveAllData()
         {
             data = new List<FennovexData>();
         }
