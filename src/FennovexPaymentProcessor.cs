@@ -160,11 +160,9 @@ namespace Resto.Front.Api.MivaNia
                             throw new PaymentActionFailedException("Ошибка при создании платежа");
                         }
 
-                        var qr_code = response.QR;
-
                         printer.Print(new ReceiptSlip()
                         {
-                            Doc = GetQr(variant, qr_code, sum)
+                            Doc = GetQr(variant, response.QR, sum)
 
                         });
 

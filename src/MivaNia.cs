@@ -192,7 +192,7 @@ namespace Resto.Front.Api.MivaNia
             // An empty or missing QR, or no loaded settings, prints nothing.
             if (!string.IsNullOrEmpty(Fennovex.TerminalSettings?.QR))
             {
-                rp.Print(new ReceiptSlip() { Doc = new XElement("qrcode", $"{Fennovex.TerminalSettings.QR}") });
+                rp.Print(new ReceiptSlip() { Doc = new XElement("qrcode", Fennovex.TerminalSettings.QR) });
 
             }
         }
@@ -310,9 +310,7 @@ namespace Resto.Front.Api.MivaNia
             kpgen.Init(new KeyGenerationParameters(new SecureRandom(), 256));
 
             // Generate key pair
-            var keys = kpgen.GenerateKeyPair();
-
-            return keys;
+            return kpgen.GenerateKeyPair();
         }
 
         /// <summary>
