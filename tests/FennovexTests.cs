@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Resto.Front.Api.MivaNia.Tests
 {
-    /// <summary>The plug-in's jobs as they reach the payment service through the Fennovex class.</summary>
+    /// <summary>The plug-in's operations as they reach the payment service through the Fennovex class.</summary>
     public class FennovexTests : IClassFixture<Host>
     {
         static long lastInvoice = DateTime.Now.Ticks;
